@@ -905,15 +905,6 @@ function createBlockElement(block, characters, layout) {
                 }
             });
 
-            // textDiv（台詞エリア）へのキーバインド追加
-            textDiv.addEventListener('keydown', (e) => {
-                // Ctrl + Enter (または Macの Cmd + Enter) で自動的に新しいブロックを追加
-                if (e.key === 'Enter' && (e.ctrlKey || e.metaKey)) {
-                    e.preventDefault();
-                    // WPF側に「このIDの真下に新規ブロックを挿入してほしい」と送る
-                    window.chrome.webview.postMessage(JSON.stringify({ type: 'insertBlockBelow', id: block.id }));
-                }
-            });
 
 
 
