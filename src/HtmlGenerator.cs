@@ -118,6 +118,7 @@ namespace Y_Daihon
         }
         .role-area { height: var(--role-percent); width: 100%; border-bottom: 1px solid #000; display: flex; flex-direction: column; justify-content: flex-start; align-items: flex-start; font-weight: bold; box-sizing: border-box; white-space: pre; flex-shrink: 0; outline: none; padding-right: 10px; padding-left: 5px; position: relative; }
         .actor-name-overlay { position: absolute; top: 0; left: 0; width: 100%; height: 100%; pointer-events: none; display: flex; flex-direction: column; justify-content: flex-start; align-items: flex-end; writing-mode: vertical-rl; font-family: var(--actor-font); font-size: var(--actor-size); color: var(--actor-color); padding-right: 2px; padding-left: 0; }
+        .actor-name-overlay::after { content: attr(data-actor); }
         .dialogue-area { flex: 1; width: 100%; padding-right: 10px; padding-left: 10px; padding-top: 5px; box-sizing: border-box; white-space: pre-wrap; word-break: break-all; display: block; flex-direction: column; justify-content: flex-start; }
         .align-top { align-items: flex-start; text-align: left; }
         .align-center { align-items: center; text-align: center; }
@@ -621,6 +622,8 @@ function createBlockElement(block, characters, layout) {
                 
                 // カーソル（キャレット）位置をペーストしたテキストの末尾に移動
                 sel.collapseToEnd();
+                // 既定の貼り付けを止めたため input が起きないので、入力と同じ通知を送る
+                e.currentTarget.dispatchEvent(new Event('input'));
             };
 
             // ★追加: ドラッグ＆ドロップ制御 (HTML混入防止)
@@ -817,7 +820,8 @@ function createBlockElement(block, characters, layout) {
             if (layout.showActorName && actorName && block.type === 'dialogue') {
                 const actorSpan = document.createElement('div');
                 actorSpan.className = 'actor-name-overlay';
-                actorSpan.innerText = actorName;
+                // 役名として送られないよう、役者名は編集中の文字に含めず ::after で表示する
+                actorSpan.dataset.actor = actorName;
                 roleDiv.appendChild(actorSpan);
             }
             

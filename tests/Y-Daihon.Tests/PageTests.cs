@@ -123,15 +123,20 @@ namespace Y_Daihon.Tests
         public void EditsArePostedToTheHostOnceEach()
         {
             var data = new ScriptData { ShowCoverPage = true, CoverText = "表紙" };
-            data.Characters.Add(new Character { Id = "c1", Name = "おじいさん" });
+            data.Meta.Layout.ShowActorName = true;
+            data.Characters.Add(new Character { Id = "c1", Name = "おじいさん", ActorName = "たろう" });
             data.Blocks.Add(new Block { Id = "b1", Type = "scene_double", Text = "第一場" });
             data.Blocks.Add(new Block { Id = "b2", Type = "dialogue", CharacterId = "c1", Text = "", Align = "top" });
 
             JsonElement posted = RunPage(data, @"const row = document.querySelector(`.row[data-id='b2']`);
                 const text = row.querySelector('.dialogue-area'), role = row.querySelector('.role-area');
+                text.focus();
                 text.innerText = 'うんとこしょ'; text.dispatchEvent(new Event('input'));
                 text.innerText = 'どっこいしょ'; text.dispatchEvent(new Event('input'));
-                role.innerText = 'おばあさん'; role.dispatchEvent(new Event('input'));
+                const clipboard = new DataTransfer(); clipboard.setData('text/plain', 'よいしょ');
+                getSelection().selectAllChildren(text); getSelection().collapseToEnd();
+                text.dispatchEvent(new ClipboardEvent('paste', { clipboardData: clipboard, cancelable: true }));
+                role.firstChild.textContent = 'おばあさん'; role.dispatchEvent(new Event('input'));
                 text.dispatchEvent(new KeyboardEvent('keydown', { key: 'Enter', ctrlKey: true, cancelable: true }));
                 text.dispatchEvent(new MouseEvent('dblclick'));
                 const cover = document.querySelector('.cover-content');
@@ -140,9 +145,11 @@ namespace Y_Daihon.Tests
 
             Assert.Equal(new[]
             {
+                "{\"type\":\"focus\",\"id\":\"b2\",\"part\":\"dialogue\"}",
                 "{\"type\":\"saveHistory\"}",
                 "{\"type\":\"updateText\",\"id\":\"b2\",\"text\":\"うんとこしょ\"}",
                 "{\"type\":\"updateText\",\"id\":\"b2\",\"text\":\"どっこいしょ\"}",
+                "{\"type\":\"updateText\",\"id\":\"b2\",\"text\":\"どっこいしょよいしょ\"}",
                 "{\"type\":\"updateRole\",\"id\":\"b2\",\"text\":\"おばあさん\"}",
                 "{\"type\":\"insertBlockBelow\",\"id\":\"b2\"}",
                 "{\"type\":\"toggleAlign\",\"id\":\"b2\"}",
