@@ -672,6 +672,8 @@ function createBlockElement(block, characters, layout) {
 
             // --- 役名エリアのイベント ---
             roleDiv.addEventListener('focus', (e) => {
+                hasSavedHistoryForCurrentFocus = false; 
+                roleDiv.dataset.original = roleDiv.innerText;
                 if (isRenderingFocus) return;
                 logDebug('[JS Debug] roleDiv focused. ID:', block.id);
                 
@@ -684,8 +686,6 @@ function createBlockElement(block, characters, layout) {
                     currentSelectedId = block.id;
                 }
                 
-                hasSavedHistoryForCurrentFocus = false; 
-                roleDiv.dataset.original = roleDiv.innerText;
             });
 
             // ★追加：フォーカスが外れた（編集が終わった）瞬間に、全体の改ページを計算する
@@ -727,6 +727,8 @@ function createBlockElement(block, characters, layout) {
 
             // --- 台詞エリアのイベント ---
             textDiv.addEventListener('focus', (e) => {
+                hasSavedHistoryForCurrentFocus = false; 
+                textDiv.dataset.original = textDiv.innerText;
                 if (isRenderingFocus) return;
                 logDebug('[JS Debug] textDiv focused. ID:', block.id);
                 
@@ -740,8 +742,6 @@ function createBlockElement(block, characters, layout) {
                         currentSelectedId = block.id;
                     }
                 }
-                hasSavedHistoryForCurrentFocus = false; 
-                textDiv.dataset.original = textDiv.innerText;
             });
 
 
