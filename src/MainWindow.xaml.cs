@@ -1292,12 +1292,13 @@ namespace Y_Daihon
         }
 
         /// <summary>
-        /// Yes saves before closing, Cancel keeps the window open, and No closes without saving.
+        /// Yes saves before closing and keeps the window open when the save did not happen, Cancel
+        /// keeps it open, and No closes without saving.
         /// </summary>
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
             if (_isDirty) {
                 var result = MessageBox.Show("保存されていない変更があります。保存しますか？", "確認", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
-                if (result == MessageBoxResult.Yes) BtnSave_Click(null, null);
+                if (result == MessageBoxResult.Yes) { BtnSave_Click(null, null); e.Cancel = _isDirty; }
                 else if (result == MessageBoxResult.Cancel) e.Cancel = true;
             }
         }
@@ -1319,7 +1320,7 @@ namespace Y_Daihon
                     // case-insensitively.
                     if (System.IO.Path.GetExtension(files[0]).ToLower() == ".ydh") {
                         if (_isDirty) {
-                            if (MessageBox.Show("保存されていない変更があります。保存しますか？", "確認", MessageBoxButton.YesNo) == MessageBoxResult.Yes) BtnSave_Click(null, null);
+                            if (MessageBox.Show("保存されていない変更があります。保存しますか？", "確認", MessageBoxButton.YesNo) == MessageBoxResult.Yes) { BtnSave_Click(null, null); if (_isDirty) return; }
                         }
                         LoadFile(files[0]);
                     }
