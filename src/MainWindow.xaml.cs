@@ -1558,7 +1558,7 @@ namespace Y_Daihon
             _redoStack.Clear();
             
             if (_undoStack.Count > 50) {
-                var list = _undoStack.Reverse().Skip(1).Reverse();
+                var list = _undoStack.Reverse().Skip(1);
                 _undoStack = new Stack<string>(list);
             }
 
