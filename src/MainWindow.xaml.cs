@@ -674,18 +674,18 @@ namespace Y_Daihon
 
         /// <summary>
         /// Loads a script, replaces _data and re-applies everything from it. The undo and redo
-        /// history is cleared first, because snapshots of the previous document must not be
-        /// restored into this one. If FileService.Load returns null, the method returns early and
-        /// the previous data stays in place.
+        /// history is cleared once the file is read, because snapshots of the previous document
+        /// must not be restored into this one. If FileService.Load returns null or throws, the
+        /// previous data, path and history stay in place.
         /// </summary>
         private void LoadFile(string path) {
             try {
+                var loadedData = FileService.Load(path);
+                if (loadedData == null) return;
                 _undoStack.Clear();
                 _redoStack.Clear();
                 UpdateHistoryButtons();
                 _currentFilePath = path;
-                var loadedData = FileService.Load(_currentFilePath);
-                if (loadedData == null) return;
 
                 _data = loadedData;
                 // Older or partial files may lack metadata or layout, so defaults are created
