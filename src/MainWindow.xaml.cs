@@ -136,13 +136,14 @@ namespace Y_Daihon
         /// <summary>
         /// Opens a file at startup. The WebView is not ready when LoadFile runs here, so LoadFile's
         /// own render is skipped and the page's DOMContentLoaded handler does the first render
-        /// instead.
+        /// instead. A file that cannot be read leaves a new script.
         /// </summary>
         public MainWindow(string filePath)
         {
             InitializeComponent();
             InitializeCommon();
             LoadFile(filePath);
+            if (_data == null) InitializeData();
             FinishInitialization();
         }
 
