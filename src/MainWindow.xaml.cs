@@ -861,10 +861,10 @@ namespace Y_Daihon
         }
 
         private void BtnOpenSearch_Click(object sender, RoutedEventArgs e) {
-            // The search window gets the live _data instance and runs modeless. It reaches back
-            // into this window only through these callbacks: snapshot before a replace, re-render
-            // after one, and jump to a block.
-            var searchWin = new SearchWindow(_data);
+            // The search window asks for the current _data each time and runs modeless. It reaches
+            // back into this window only through these callbacks: snapshot before a replace,
+            // re-render after one, and jump to a block.
+            var searchWin = new SearchWindow(() => _data);
             searchWin.Owner = this;
             searchWin.OnRequestJump = async (blockId) => {
                 await SendDataToJs(blockId);

@@ -1,7 +1,8 @@
 /*
- * Finds and replaces text in the blocks of the script it is given, as a modeless window beside
- * the main one. It changes the script's blocks directly and reaches back into the main window only
- * through its three callbacks: jump to a match, snapshot before a change, render after one.
+ * Finds and replaces text in the blocks of the main window's script, as a modeless window beside
+ * the main one. It asks for the script each time, changes its blocks directly and otherwise reaches
+ * back into the main window only through three callbacks: jump to a match, snapshot before a
+ * change, render after one.
  */
 using System;
 using System.Linq;
@@ -25,7 +26,11 @@ namespace Y_Daihon
         /// </summary>
         public Func<Task> OnRequestRender { get; set; }
 
-        private ScriptData _data;
+        /// <summary>
+        /// Returns the main window's script as it is now. Undo, redo and opening a file replace
+        /// that object, so each search asks for it again.
+        /// </summary>
+        private readonly Func<ScriptData> _getData;
         /// <summary>
         /// Index of the block of the last match, where the next search starts; -1 before the
         /// first.
@@ -36,10 +41,10 @@ namespace Y_Daihon
         /// </summary>
         private string _currentId = null;
 
-        public SearchWindow(ScriptData data)
+        public SearchWindow(Func<ScriptData> getData)
         {
             InitializeComponent();
-            _data = data;
+            _getData = getData;
         }
 
         private async void BtnFindNext_Click(object sender, RoutedEventArgs e) => await FindNext();
@@ -54,11 +59,12 @@ namespace Y_Daihon
             string query = TxtSearch.Text;
             if (string.IsNullOrEmpty(query)) return null;
 
-            int count = _data.Blocks.Count;
+            var blocks = _getData().Blocks;
+            int count = blocks.Count;
             for (int i = 1; i <= count; i++)
             {
                 int idx = (_lastIndex + i) % count;
-                var block = _data.Blocks[idx];
+                var block = blocks[idx];
                 if (block.Text != null && block.Text.Contains(query))
                 {
                     _lastIndex = idx;
@@ -81,7 +87,7 @@ namespace Y_Daihon
             string query = TxtSearch.Text;
             if (string.IsNullOrEmpty(query)) return;
 
-            var block = _data.Blocks.FirstOrDefault(b => b.Id == _currentId && b.Text != null && b.Text.Contains(query));
+            var block = _getData().Blocks.FirstOrDefault(b => b.Id == _currentId && b.Text != null && b.Text.Contains(query));
             if (block == null) block = await FindNext();
             if (block == null) return;
 
@@ -100,7 +106,7 @@ namespace Y_Daihon
             string query = TxtSearch.Text;
             if (string.IsNullOrEmpty(query)) return;
 
-            var targets = _data.Blocks.Where(b => b.Text != null && b.Text.Contains(query)).ToList();
+            var targets = _getData().Blocks.Where(b => b.Text != null && b.Text.Contains(query)).ToList();
             if (targets.Count == 0)
             {
                 MessageBox.Show($"「{query}」は見つかりませんでした。");
