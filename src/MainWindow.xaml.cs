@@ -742,11 +742,10 @@ namespace Y_Daihon
                 _selectedBlockId = null;
                 _selectedBlockIds.Clear();
                 SendDataToJs();
+                TxtScriptTitle.Text = _data.Meta.Title;
                 _isDirty = false;
                 UpdateStats();
                 UpdateTitle();
-
-                TxtScriptTitle.Text = _data.Meta.Title;
 
             } catch (Exception ex) {
                 MessageBox.Show("読み込みエラー: " + ex.Message);
