@@ -296,6 +296,7 @@ namespace Y_Daihon
                 ComboFontScene1.SelectedIndex = 0;
                 ComboFontScene2.SelectedIndex = 0;
                 ComboFontActor.SelectedIndex = 0;
+                ComboFontCast.SelectedIndex = 0;
             }
         }
 
