@@ -655,6 +655,7 @@ namespace Y_Daihon
             SaveFileDialog sfd = new SaveFileDialog { Filter = "Y-Daihonファイル (*.ydh)|*.ydh", FileName = _data.Meta.Title };
             if (sfd.ShowDialog() == true) {
                 _currentFilePath = sfd.FileName;
+                UpdateMetaDataWithWindowState();
                 if (FileService.Save(_currentFilePath, _data)) {
                     _isDirty = false;
                     if (TextLastSaved != null) {
