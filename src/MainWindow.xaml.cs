@@ -1164,12 +1164,12 @@ namespace Y_Daihon
 
         public void Shared_MoveCharacter(Character target, int direction) {
             if (target == null) return;
-            SaveStateToHistory();
             // Moves by removing the character and reinserting it. An index outside the list skips
-            // the move and the re-render.
+            // the snapshot, the move and the re-render.
             int index = _data.Characters.IndexOf(target);
             int newIndex = index + direction;
             if (index >= 0 && newIndex >= 0 && newIndex < _data.Characters.Count) {
+                SaveStateToHistory();
                 var temp = _data.Characters[index];
                 _data.Characters.RemoveAt(index);
                 _data.Characters.Insert(newIndex, temp);
