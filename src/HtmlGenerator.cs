@@ -51,7 +51,7 @@ namespace Y_Daihon
             --font-size: 16pt;
             --line-height: 1.8;
 
-            /* 配役表専用設定 ★追加 */
+            /* 配役表専用設定 */
             --cast-font: 'Yu Mincho', serif;
             --cast-size: 14pt;
             --cast-line-height: 1.5;
@@ -74,8 +74,6 @@ namespace Y_Daihon
             --scene2-size: 20pt;
         }
 
-        /* (中略: @page, body, .sheet 等のスタイルは変更なし) */
-        
         @page { size: landscape; margin: 0; }
         body.no-print-notes .note-area { display: none !important; }
         @media print {
@@ -100,7 +98,7 @@ namespace Y_Daihon
             font-size: var(--font-size); 
             line-height: var(--line-height); 
             margin: 0; 
-            border-left: 1px solid #EEE; /* ★修正：dotted から solid に統一し、太さも同じにする */
+            border-left: 1px solid #EEE;
             height: 100%; 
             display: flex; 
             flex-direction: row; 
@@ -110,11 +108,11 @@ namespace Y_Daihon
 
         .row.selected { 
             background-color: rgba(255, 255, 0, 0.1); 
-            border-left: 1px solid #CCC; /* ★修正：線の種類や太さを変えず、色だけ変化させる */
+            border-left: 1px solid #CCC; /* 線の種類や太さを変えず、色だけ変化させる */
         }
 
         .row:hover { 
-            border-left: 1px solid #DDD; /* ★修正：ここも色だけの変更にする */
+            border-left: 1px solid #DDD; /* ここも色だけ変える */
         }
         .role-area { height: var(--role-percent); width: 100%; border-bottom: 1px solid #000; display: flex; flex-direction: column; justify-content: flex-start; align-items: flex-start; font-weight: bold; box-sizing: border-box; white-space: pre; flex-shrink: 0; outline: none; padding-right: 10px; padding-left: 5px; position: relative; }
         .actor-name-overlay { position: absolute; top: 0; left: 0; width: 100%; height: 100%; pointer-events: none; display: flex; flex-direction: column; justify-content: flex-start; align-items: flex-end; writing-mode: vertical-rl; font-family: var(--actor-font); font-size: var(--actor-size); color: var(--actor-color); padding-right: 2px; padding-left: 0; }
@@ -134,7 +132,7 @@ namespace Y_Daihon
         .cover-content { width: 100%; height: 100%; display: flex; flex-direction: column; justify-content: center; align-items: center; writing-mode: vertical-rl; font-size: 2em; font-weight: bold; border: none; padding: 20px; box-sizing: border-box; white-space: pre-wrap; text-align: center; outline: none; }
         .cover-content:hover { background-color: #FAFAFA; }
 
-        /* ★修正: 配役表CSS変数適用 */
+        /* 配役表CSS変数適用 */
         .cast-content {
             width: 100%; height: 100%;
             padding: 20px;
@@ -155,7 +153,7 @@ namespace Y_Daihon
 
 <script>
 
-        // ★追加：デバッグログの一括管理スイッチ (不要な時は false にします)
+        // デバッグログの一括管理スイッチ (不要な時は false にします)
         const DEBUG_MODE = true; 
 
         function logDebug(...args) {
@@ -168,15 +166,14 @@ namespace Y_Daihon
         let currentSelectedId = null;
         let isRenderingFocus = false;
         let hasSavedHistoryForCurrentFocus = false;
-        let isComposing = false; // ★日本語IMEの変換中フラグは維持
+        let isComposing = false; // 日本語IMEの変換中フラグ
 
-        // ★日本語変換中・確定のイベント処理（安全な自動改ページのトリガー）
+        // 日本語変換中・確定のイベント処理
         document.addEventListener('compositionstart', () => { 
             isComposing = true; 
         });
         document.addEventListener('compositionend', () => { 
             isComposing = false; 
-            // ※ ここにあった requestRender も不要なため削除します
         });
 
         function updateBlockNote(id, text) { 
@@ -187,7 +184,7 @@ namespace Y_Daihon
         }
 
 
-// ★追加：キャレット（カーソル）の文字オフセット位置を取得するヘルパー
+        // キャレット（カーソル）の文字オフセット位置を取得するヘルパー
         function getCaretOffset(element) {
             let caretOffset = 0;
             const sel = window.getSelection();
@@ -207,7 +204,7 @@ namespace Y_Daihon
 
 
 
-        // ★追加：キャレット（カーソル）の文字オフセット位置を復元するヘルパー
+        // キャレット（カーソル）の文字オフセット位置を復元するヘルパー
         function setCaretOffset(element, offset) {
             const range = document.createRange();
             const sel = window.getSelection();
@@ -254,7 +251,7 @@ namespace Y_Daihon
         function render(data, focusId, focusPart) {
             logDebug('[JS Debug] render() execution starting. focusId:', focusId, 'focusPart:', focusPart);
             
-            // --- ★追加：再レンダリング前のフォーカス位置とカーソル（文字数）の退避 ---
+            // --- 再レンダリング前のフォーカス位置とカーソル（文字数）の退避 ---
             let savedFocusBlockId = null;
             let savedFocusPart = null;
             let savedCaretOffset = 0;
@@ -428,7 +425,7 @@ namespace Y_Daihon
             // スクロール位置復元
             window.scrollTo(0, memScroll); 
 
-            // --- ★修正：フォーカス復元とカーソル位置（キャレットオフセット）の適用ロジック ---
+            // --- フォーカス復元とカーソル位置（キャレットオフセット）の適用ロジック ---
             let targetBlockId = focusId || savedFocusBlockId;
             let targetPart = focusPart || savedFocusPart || 'dialogue';
 
@@ -478,7 +475,7 @@ namespace Y_Daihon
 
 
 
-// ★修正: 点線を中央にするためのスタイル変更
+        // 配役表の1ページ分に役を並べる（点線は行の中央）
         function fillCastContainer(container, remainingChars, maxLen, maxLinesPerPage, marginPx) {
             const heightStyle = (maxLen + 2) + 'em';
 
@@ -506,7 +503,7 @@ namespace Y_Daihon
                 const row = document.createElement('div');
                 row.className = 'cast-row';
                 
-                // ★修正1: align-items を center に変更（これで文字と点線の軸が真ん中に揃います）
+                // align-items を center にして、文字と点線の軸を真ん中に揃える
                 row.style.cssText = `
                     display: flex;
                     flex-direction: row;     
@@ -525,8 +522,8 @@ namespace Y_Daihon
 
                 const dotsSpan = document.createElement('span');
                 dotsSpan.className = 'cast-dots';
-                // ★修正2: width:0px にして、border-left が要素の完全な中心に来るようにする
-                // ★修正3: margin を調整して、文字と点線の間に少し隙間(0.2em)を作る
+                // width:0px にして、border-left が要素の完全な中心に来るようにする
+                // margin を調整して、文字と点線の間に少し隙間(0.2em)を作る
                 dotsSpan.style.cssText = `
                     flex-grow: 1;
                     width: 0px; 
@@ -562,7 +559,6 @@ namespace Y_Daihon
             }
         }        
         function fillPage(pageElement, data, getIndex, setIndex) {
-            // (既存の実装)
             const style = window.getComputedStyle(pageElement);
             const pLeft = parseFloat(style.paddingLeft);
             const containerRect = pageElement.getBoundingClientRect();
@@ -605,7 +601,6 @@ function createBlockElement(block, characters, layout) {
             };
 
             // コピー＆ペースト制御 (プレーンテキストのみ許可)
-            // ★修正後（モダンなSelection/Range APIを使用した処理）：
             const handlePaste = (e) => {
                 e.preventDefault();
                 const text = (e.clipboardData || window.clipboardData).getData('text');
@@ -626,7 +621,7 @@ function createBlockElement(block, characters, layout) {
                 e.currentTarget.dispatchEvent(new Event('input'));
             };
 
-            // ★追加: ドラッグ＆ドロップ制御 (HTML混入防止)
+            // ドラッグ＆ドロップ制御 (HTML混入防止)
             const handleDrop = (e) => {
                 e.preventDefault();
                 e.stopPropagation();
@@ -662,8 +657,8 @@ function createBlockElement(block, characters, layout) {
                     }
                 }
 
-                // ★修正：e.preventDefault() や自前の caretRangeFromPoint による
-                // 無理なカーソル位置の再計算を廃止し、ブラウザ標準の挙動に委ねます。
+                // カーソル位置は e.preventDefault() や caretRangeFromPoint で計算し直さず、
+                // ブラウザ標準の挙動に委ねる。
             });
 
 
@@ -682,13 +677,13 @@ function createBlockElement(block, characters, layout) {
                 if (!rowDiv.classList.contains('selected')) {
                     document.querySelectorAll('.row').forEach(r => r.classList.remove('selected'));
                     rowDiv.classList.add('selected');
-                    // notifySelection(); // ★二重送信防止のため通常フォーカス時はコメントアウト
+                    // notifySelection(); // 二重送信防止のため通常フォーカス時は呼ばない
                     currentSelectedId = block.id;
                 }
                 
             });
 
-            // ★追加：フォーカスが外れた（編集が終わった）瞬間に、全体の改ページを計算する
+            // フォーカスが外れた（編集が終わった）瞬間に、全体の改ページを計算する
             roleDiv.addEventListener('blur', () => {
                 if (roleDiv.dataset.original === undefined) return;
                 
@@ -721,8 +716,8 @@ function createBlockElement(block, characters, layout) {
                      }
                 }
 
-                // ★修正：e.preventDefault() や自前の caretRangeFromPoint による
-                // 無理なカーソル位置の再計算を廃止し、ブラウザ標準の挙動に委ねます。
+                // カーソル位置は e.preventDefault() や caretRangeFromPoint で計算し直さず、
+                // ブラウザ標準の挙動に委ねる。
             });
 
             // --- 台詞エリアのイベント ---
@@ -738,14 +733,14 @@ function createBlockElement(block, characters, layout) {
                     if (!e.ctrlKey && !e.metaKey) {
                         document.querySelectorAll('.row').forEach(r => r.classList.remove('selected'));
                         rowDiv.classList.add('selected');
-                        // notifySelection(); // ★二重送信防止のため通常フォーカス時はコメントアウト
+                        // notifySelection(); // 二重送信防止のため通常フォーカス時は呼ばない
                         currentSelectedId = block.id;
                     }
                 }
             });
 
 
-            // ★修正：前後の空白や改行コードの違いを無視して厳密に比較する
+            // 前後の空白や改行コードの違いを無視して比較する
             textDiv.addEventListener('blur', () => {
                 if (textDiv.dataset.original === undefined) return;
                 
@@ -762,7 +757,7 @@ function createBlockElement(block, characters, layout) {
 
 
 
-            // --- ★修正: 役名・色・役者名の決定ロジック ---
+            // --- 役名・色・役者名の決定ロジック ---
             let displayName = ''; 
             let displayColor = ''; 
             let actorName = ''; 
@@ -811,8 +806,7 @@ function createBlockElement(block, characters, layout) {
                 }
             }
 
-            // ★修正：innerText ではなく innerHTML を使い、改行コードを正しく <br> に変換して代入（ダブル改行防止）
-            // HtmlGenerator.cs の createBlockElement 内のイベント定義を以下に差し替え
+            // innerText ではなく innerHTML を使い、改行コードを <br> に変換して代入（ダブル改行防止）
 
             // --- 適用 ---
             roleDiv.innerHTML = escapeHtml(displayName).replace(/\n/g, '<br>'); 
@@ -839,7 +833,7 @@ function createBlockElement(block, characters, layout) {
 
 
 
-            // ★修正2：役名エリアでの Enter/Tab 制御（改行させずに台詞エリアへジャンプ）
+            // 役名エリアでの Enter/Tab 制御（改行させずに台詞エリアへジャンプ）
             roleDiv.addEventListener('keydown', (e) => {
                 if (e.key === 'Enter' || e.key === 'Tab') {
                     e.preventDefault();
@@ -913,7 +907,6 @@ function createBlockElement(block, characters, layout) {
 
 
 
-//追加の場合はここから上に追加する
             rowDiv.appendChild(roleDiv); rowDiv.appendChild(textDiv);
             return rowDiv;
         }
