@@ -14,8 +14,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Text; // 追加
-using System.Threading; // Sleepを使うなら追加
+using System.Text;
+using System.Threading;
 
 namespace Y_Daihon
 {
@@ -486,8 +486,7 @@ namespace Y_Daihon
 
         private void BtnCharMoveUp_Click(object sender, RoutedEventArgs e)
         {
-            var selected = ListCharacters.SelectedItem;
-            if (selected is SimpleDisplayCharacter dc)
+            if (ListCharacters.SelectedItem is SimpleDisplayCharacter dc)
             {
                 // Swaps the character with the one above it. List order sets both the cast list
                 // order and ResultCharacters. The first entry cannot move up.
@@ -507,8 +506,7 @@ namespace Y_Daihon
 
         private void BtnCharMoveDown_Click(object sender, RoutedEventArgs e)
         {
-            var selected = ListCharacters.SelectedItem;
-            if (selected is SimpleDisplayCharacter dc)
+            if (ListCharacters.SelectedItem is SimpleDisplayCharacter dc)
             {
                 int idx = _characters.IndexOf(dc.Original);
                 // idx is -1 if the wrapper's character is no longer in the list, and this range
