@@ -728,9 +728,9 @@ namespace Y_Daihon
                     }
                 }
 
-                // 2 is the code UpdateMetaDataWithWindowState writes for Maximized. Any other
-                // value opens the window normally.
-                if (_data.Meta.WindowState == 2) {
+                // UpdateMetaDataWithWindowState stores the WindowState value as an int. Any value
+                // other than Maximized opens the window normally.
+                if (_data.Meta.WindowState == (int)WindowState.Maximized) {
                     this.WindowState = WindowState.Maximized;
                 } else {
                     this.WindowState = WindowState.Normal;
@@ -806,13 +806,13 @@ namespace Y_Daihon
                 _data.Meta.WindowHeight = this.Height;
                 _data.Meta.WindowLeft = this.Left;
                 _data.Meta.WindowTop = this.Top;
-                _data.Meta.WindowState = 0;
+                _data.Meta.WindowState = (int)WindowState.Normal;
             } else if (this.WindowState == WindowState.Maximized) {
                 _data.Meta.WindowWidth = this.RestoreBounds.Width;
                 _data.Meta.WindowHeight = this.RestoreBounds.Height;
                 _data.Meta.WindowLeft = this.RestoreBounds.Left;
                 _data.Meta.WindowTop = this.RestoreBounds.Top;
-                _data.Meta.WindowState = 2;
+                _data.Meta.WindowState = (int)WindowState.Maximized;
             }
         }
 

@@ -35,7 +35,7 @@ namespace Y_Daihon
         public double? WindowLeft { get; set; }
         public double? WindowTop { get; set; }
         /// <summary>
-        /// 0 for a normal window, 2 for a maximized one.
+        /// The WPF WindowState as an int: 0 for a normal window, 2 for a maximized one.
         /// </summary>
         public int WindowState { get; set; }
         /// <summary>
