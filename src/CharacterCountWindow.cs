@@ -12,8 +12,9 @@ namespace Y_Daihon
     public partial class CharacterCountWindow : Window
     {
         /// <summary>
-        /// A block's role is its CustomRole when set, else the name of the character whose Id is
-        /// its CharacterId, as in the text export. A dialogue block with neither is left out.
+        /// A block's role is the one the grid editor shows for it (EditorItem): its CustomRole when
+        /// set, else the name of the character whose Id is its CharacterId. A dialogue block with
+        /// neither is left out.
         /// Characters are counted as the status bar counts them, by Text.Length.
         /// </summary>
         public CharacterCountWindow(ScriptData data)
@@ -25,13 +26,7 @@ namespace Y_Daihon
             {
                 if (block.Type != "dialogue") continue;
 
-                string roleName = "";
-                if (!string.IsNullOrEmpty(block.CustomRole)) roleName = block.CustomRole;
-                else if (!string.IsNullOrEmpty(block.CharacterId))
-                {
-                    var c = data.Characters.FirstOrDefault(x => x.Id == block.CharacterId);
-                    if (c != null) roleName = c.Name;
-                }
+                string roleName = new EditorItem(block, data.Characters).CustomRole;
                 if (string.IsNullOrEmpty(roleName)) continue;
 
                 var row = rows.FirstOrDefault(r => r.Role == roleName);
